@@ -1,0 +1,21 @@
+using System;
+using System.Windows.Forms;
+
+namespace ChrBrotherApp
+{
+	partial class AboutBox : Form
+	{
+		public AboutBox()
+		{
+			//
+			// Required for Windows Form Designer support
+			//
+			InitializeComponent();
+			this.labelProductName.Text = "Syrafen Health CHR Brother";
+			this.labelVersion.Text = string.Format("Version 1.0");
+			this.labelCopyright.Text = string.Format(@"Copyright © 2020 Syrafen Health");
+			this.labelCompanyName.Text = @"All Rights Reserved.";
+			this.textBoxDescription.Text = @"";
+		}
+	}
+}
