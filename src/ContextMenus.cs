@@ -134,7 +134,7 @@ namespace ChrBrotherApp
             if (port == 0)
             {
                 string title = "Ports in use";
-                string msg = "Ports 45781, 45782, 47583 are in use. Please close any app using one of the ports, and restart the app.";
+                string msg = "Ports 45781, 45782, 45783 are in use. Please close any app using one of the ports, and restart the app.";
                 LogMsg("Info on start http config port: " + title);
                 LogMsg("Info on start http config port: " + msg);
                 MessageBox.Show(msg, title, MessageBoxButtons.OK);
@@ -353,6 +353,7 @@ namespace ChrBrotherApp
 
         void ExitClick(object sender, EventArgs e)
         {
+            StopServer();
             Application.Exit();
         }
 
