@@ -94,8 +94,11 @@ namespace ChrBrotherApp
                     server.Prefixes.Remove("http://127.0.0.1:"+ port.ToString() + "/");
                     server.Prefixes.Remove("http://localhost:" + port.ToString() + "/");
                     server.Stop();
-                    thread.Abort();
-                    thread.Join();
+                    if (thread != Thread.CurrentThread)
+                    {
+                        thread.Join();
+                        thread.Abort();
+                    }
                     thread = null;
                 }
 
@@ -121,6 +124,7 @@ namespace ChrBrotherApp
                 catch (Exception error)
                 {
                     LogMsg("Error on start http config port: " + curPort.ToString() + ". " + error.Message);
+                    server.Prefixes.Clear();
                 }
             }
             return curPort <= 45783 ? curPort : 0;
@@ -145,14 +149,19 @@ namespace ChrBrotherApp
 
             while (server.IsListening)
             {
+                HttpListenerContext context = null;
                 try
                 {
-                    HttpListenerContext context = server.GetContext();
+                    context = server.GetContext();
                     HttpListenerRequest request = context.Request;
                     HttpListenerResponse response = context.Response;
                     string origin = request.Headers["Origin"].ToLower();
+                    Uri origin_uri;
+                    string host = Uri.TryCreate(origin, UriKind.Absolute, out origin_uri) ? origin_uri.Host : "";
+                    string[] labels = host.Split('.');
+                    string domain = labels.Length > 1 ? labels[labels.Length - 2] : host;
 
-                    if (origin.Contains("syrafen") || origin.Contains("ralbetec") || origin.Contains("localhost") || origin.Contains("127.0.0.1") || origin.Contains("chr"))
+                    if (domain == "syrafen" || domain == "ralbetec" || host == "localhost" || host == "127.0.0.1" || domain == "chr")
                     {
                         if (request.Url.LocalPath == "/connect")
                         {
@@ -173,6 +182,7 @@ namespace ChrBrotherApp
                             int copies = Int32.TryParse(request.QueryString["copies"], out copies) ? copies : 1;
                             if (GetLbx(origin, lbx) == false)
                             {
+                                context.Response.Close();
                                 continue;
                             }
 
@@ -182,8 +192,7 @@ namespace ChrBrotherApp
                                 if (data != "")
                                 {
                                     File.WriteAllBytes("Object0.png", Convert.FromBase64String(data.ToString()));
-                                    Print_Image(lbx, copies);
-                                    ReturnData(request, response, "printed");
+                                    ReturnData(request, response, Print_Image(lbx, copies) ? "printed" : "not printed");
                                 }
                                 else
                                 {
@@ -193,12 +202,13 @@ namespace ChrBrotherApp
                             else
                             {
                                 var xcsrf = request.Headers["X-CSRF-Token"];
+                                bool printed = true;
                                 if (!string.IsNullOrEmpty(xcsrf))
                                 {
                                     string data = request.QueryString["data"];
-                                    Print_Text(lbx, copies, data);
+                                    printed = Print_Text(lbx, copies, data);
                                 }
-                                ReturnData(request, response, "printed");
+                                ReturnData(request, response, printed ? "printed" : "not printed");
                             }
                         }
                     }
@@ -207,6 +217,7 @@ namespace ChrBrotherApp
                 catch (Exception error)
                 {
                     LogMsg("Error when http listening: " + error.Message);
+                    context?.Response.Close();
                 }
             }
         }
@@ -258,17 +269,17 @@ namespace ChrBrotherApp
             string msg = "The template file " + lbx + " is not found. Please go to online help to download the file to same folder where the tray app is running. ";
             LogMsg(title);
             LogMsg(msg);
-            MessageBox.Show(msg, title, MessageBoxButtons.OK);
+            ThreadPool.QueueUserWorkItem(state => MessageBox.Show(msg, title, MessageBoxButtons.OK));
             return false;
         }
 
-        private void Print_Text(string lbx, int copies, string data)
+        private bool Print_Text(string lbx, int copies, string data)
         {
             LogMsg("Print text ...");
-            PrintOut(lbx, copies, data);
+            return PrintOut(lbx, copies, data);
         }
 
-        private void Print_Image(string lbx, int copies)
+        private bool Print_Image(string lbx, int copies)
         {
             LogMsg("Print image ...");
             try
@@ -280,12 +291,14 @@ namespace ChrBrotherApp
                 AddFilesToZip(src_zip, new string[] { "Object0.png" });
                 File.Move(src_zip, dst_lbx);
 
-                PrintOut(dst_lbx, copies, "");
+                bool printed = PrintOut(dst_lbx, copies, "");
                 File.Delete(dst_lbx);
+                return printed;
             }
             catch (Exception error)
             {
                 LogMsg("Error on print image when prep lbx file: " + error.Message);
+                return false;
             }
         }
 
@@ -304,7 +317,7 @@ namespace ChrBrotherApp
             }
         }
 
-        private void PrintOut(string lbx, int copies, string data)
+        private bool PrintOut(string lbx, int copies, string data)
         {
             LogMsg("Print to label printer ...");
             LogMsg("Info for print template: " + lbx);
@@ -326,12 +339,14 @@ namespace ChrBrotherApp
                     doc.EndPrint();
                     doc.Close();
                     LogMsg("Printed.");
+                    return true;
                 }
             }
             catch (Exception error)
             {
                 LogMsg("Error from label printer: " + error.Message);
             }
+            return false;
         }
 
 

@@ -1,7 +1,9 @@
 using System;
 using System.IO;
 using System.Net;
+using System.Net.Sockets;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using Xunit;
 
@@ -31,22 +33,28 @@ namespace ChrBrotherApp.Tests
             Directory.Delete(folder, true);
         }
 
-        private static string Send(string path, string origin = "http://localhost", string token = null, string body = null)
+        private static string Send(string path, string origin = "http://localhost", string token = null, string body = null, int port = 45781)
         {
             for (int tries = 0; ; tries++)
             {
                 using (WebClient client = new WebClient())
                 {
                     client.Proxy = null;
-                    client.Headers["Origin"] = origin;
+                    if (origin != null)
+                    {
+                        client.Headers["Origin"] = origin;
+                    }
                     if (token != null)
                     {
                         client.Headers["X-CSRF-Token"] = token;
                     }
                     try
                     {
-                        string url = "http://127.0.0.1:45781" + path;
-                        return body == null ? client.DownloadString(url) : client.UploadString(url, body);
+                        string url = "http://127.0.0.1:" + port + path;
+                        Task<string> answer = Task.Run(() => body == null ? client.DownloadString(url) : client.UploadString(url, body));
+                        // an answer the service never closes fails here instead of hanging the run
+                        Assert.NotEqual(-1, Task.WaitAny(new Task[] { answer }, 10000));
+                        return answer.GetAwaiter().GetResult();
                     }
                     catch (WebException error) when (error.Status == WebExceptionStatus.ConnectFailure && tries < 20)
                     {
@@ -66,6 +74,7 @@ namespace ChrBrotherApp.Tests
         public void StartListensOnFirstPortAndConnectAnswersIt()
         {
             Assert.Equal("45781", Send("/connect"));
+            Assert.Equal("45781", Send("/connect", origin: "https://labels.syrafen.com"));
             Assert.False(menu.Items[0].Enabled);
             Assert.True(menu.Items[1].Enabled);
             Assert.Contains("Start Http when app running", File.ReadAllText("log.txt"));
@@ -82,6 +91,26 @@ namespace ChrBrotherApp.Tests
             menu.Items[0].PerformClick();
             Assert.False(menu.Items[0].Enabled);
             Assert.Equal("45781", Send("/connect"));
+        }
+
+        [Fact]
+        public void StopOnTheNextPortWhenTheFirstIsTakenStopsTheService()
+        {
+            Assert.Equal("45781", Send("/connect"));
+            menu.Items[1].PerformClick();
+            TcpListener taken = new TcpListener(IPAddress.Loopback, 45781);
+            taken.Start();
+            try
+            {
+                menu.Items[0].PerformClick();
+                Assert.Equal("45782", Send("/connect", port: 45782));
+                menu.Items[1].PerformClick();
+                Assert.DoesNotContain("Error on stopping http", File.ReadAllText("log.txt"));
+            }
+            finally
+            {
+                taken.Stop();
+            }
         }
 
         [Fact]
@@ -125,8 +154,20 @@ namespace ChrBrotherApp.Tests
         public void RefusedOrEmptyPrintsPrintNothing()
         {
             Assert.Equal("", Send("/print?lbx=Patient&data=Jane", origin: "http://example.com", token: "token"));
+            Assert.Equal("", Send("/print?lbx=Patient&data=Jane", origin: "http://notsyrafen.example", token: "token"));
+            Assert.Equal("", Send("/print?lbx=Patient&data=Jane", origin: null, token: "token"));
+            Assert.Equal("", Send("/print?lbx=Missing&data=Jane", token: "token"));
             Assert.Equal("printed", Send("/print?lbx=Patient&data=Jane"));
             Assert.Equal("nothing to print", Send("/print?type=image&lbx=Patient", body: ""));
+            Assert.Empty(Labels());
+        }
+
+        [Fact]
+        public void PrintThatFailsAnswersNotPrinted()
+        {
+            File.WriteAllText("Broken.lbx", "no template");
+            Assert.Equal("not printed", Send("/print?lbx=Broken&data=Jane", token: "token"));
+            Assert.Equal("not printed", Send("/print?type=image&lbx=Broken", body: Png));
             Assert.Empty(Labels());
         }
     }
