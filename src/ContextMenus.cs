@@ -191,7 +191,7 @@ namespace ChrBrotherApp
                                 string data = new StreamReader(request.InputStream).ReadToEnd();
                                 if (data != "")
                                 {
-                                    File.WriteAllBytes("Object0.png", Convert.FromBase64String(data.ToString()));
+                                    File.WriteAllBytes("Object0.png", Convert.FromBase64String(data));
                                     ReturnData(request, response, Print_Image(lbx, copies) ? "printed" : "not printed");
                                 }
                                 else
@@ -307,12 +307,12 @@ namespace ChrBrotherApp
             if (files == null || files.Length == 0)
                 return;
 
-            using (ZipArchive zip = System.IO.Compression.ZipFile.Open(zipPath, ZipArchiveMode.Update))
+            using (ZipArchive zip = ZipFile.Open(zipPath, ZipArchiveMode.Update))
             {
                 foreach (string s in files)
                 {
                     FileInfo fi = new FileInfo(s);
-                    ZipFileExtensions.CreateEntryFromFile(zip, fi.FullName, fi.Name);
+                    zip.CreateEntryFromFile(fi.FullName, fi.Name);
                 }
             }
         }
