@@ -12,8 +12,8 @@ namespace ChrBrotherApp
 			//
 			InitializeComponent();
 			this.labelProductName.Text = "Syrafen Health CHR Brother";
-			this.labelVersion.Text = string.Format("Version 1.0");
-			this.labelCopyright.Text = string.Format(@"Copyright © 2020 Syrafen Health");
+			this.labelVersion.Text = "Version 1.0";
+			this.labelCopyright.Text = @"Copyright © 2020 Syrafen Health";
 			this.labelCompanyName.Text = @"All Rights Reserved.";
 			this.textBoxDescription.Text = @"";
 		}
